@@ -1,0 +1,198 @@
+using System;
+using System.Drawing;
+using System.IO;
+using System.Collections;
+using System.Drawing.Imaging;
+
+namespace objConv
+{
+    class Program
+    {
+        /// <summary>
+        /// The buffer holds one int per pixel, so the image can have at most 65536 pixels (for
+        /// example 256x256).
+        /// </summary>
+        static int[] outData = new int[65536];
+
+        public static void Main(string[] args)
+        {
+            int nib, ub;
+            bool doOut = false;
+            int o = 0;
+            if (args.Length < 5 || !(args[0] == "-a" || args[0] == "-c"))
+            {
+                Console.WriteLine("\n|----------------------------------------------------------------------------------------------|\n|                    TI-84+CE image data conversion utility v0.1a - valritor                    |\n|----------------------------------------------------------------------------------------------|");
+                Console.WriteLine("|  Usage: convce.exe -switch <palfile> <cellwidth> <cellheight> <imgfile> <outfile> <varname>  |\n|                                                                                              |");
+                Console.WriteLine("|  switch: -a = asm output @ 4bpp (packed nibbled), -c = c output @ 4bpp (packed nibbles)      |");
+                Console.WriteLine("|  switch: -ap = asm output @ 8bpp (pixel doubling), -cp = c output @ 8bpp (pixel doubling)    |");
+                Console.WriteLine("|  Example: convce.exe -a 16colour.pal 8 8 test.bmp test.asm testData                          |\n|                                                                                              |");
+                Console.WriteLine("|  Notes: Palette format standard JASC-PAL or equivalent (plain-text)                          |");
+                Console.WriteLine("|         Image data will be best matched to input palette                                     |");
+                Console.WriteLine("|         <varname> is optional - defaults to <outfile> if omitted                             |");
+                Console.WriteLine("|----------------------------------------------------------------------------------------------|\n");
+                Environment.Exit(0);
+            }
+            //Input file exists?
+            if (!File.Exists(args[4]))
+            {
+                Console.WriteLine("\n|------------------------------------------------------------------------------------|\n|               TI-84+CE image data conversion utility v0.1a - valritor               |\n|------------------------------------------------------------------------------------|");
+                Console.WriteLine("|                                                                                    |");
+                Console.WriteLine("| ERROR: Input file does not exist.                                                  |");
+                Console.WriteLine("|                                                                                    |");
+                Console.WriteLine("|------------------------------------------------------------------------------------|");
+                Environment.Exit(0);
+            }
+
+            Bitmap srcBmp = new Bitmap(args[4]);
+            // Redrawing onto a 24bpp bitmap puts every source format (indexed, alpha and so on)
+            // into plain RGB before GetPixel is used. Because the target has no alpha channel,
+            // transparent areas come out as whatever the blend onto black gives.
+            Bitmap resBmp = new Bitmap(srcBmp.Width, srcBmp.Height, PixelFormat.Format24bppRgb);
+            using (Graphics gr = Graphics.FromImage(resBmp))
+                gr.DrawImage(srcBmp, new Rectangle(0, 0, srcBmp.Width, srcBmp.Height));
+            ArrayList arrayList = new ArrayList();
+            if (File.Exists(args[1]))
+            {
+                string[] array = File.ReadAllLines(args[1]);
+                // In JASC-PAL the third line holds the colour count, and each following line holds
+                // "R G B" separated by single spaces. A count larger than the number of lines
+                // present throws, and so does any non-numeric field.
+                for (int num = 0; num < Convert.ToInt32(array[2]); num++)
+                {
+                    arrayList.Add(Color.FromArgb(Convert.ToInt32(array[3 + num].Split(' ')[0]), Convert.ToInt32(array[3 + num].Split(' ')[1]), Convert.ToInt32(array[3 + num].Split(' ')[2])));
+                }
+            }
+            else
+            {
+                Console.WriteLine("\n|------------------------------------------------------------------------------------|\n|               TI-84+CE image data conversion utility v0.1a - valritor               |\n|------------------------------------------------------------------------------------|");
+                Console.WriteLine("|                                                                                    |");
+                Console.WriteLine("| ERROR: Invalid palette file. Ensure standard JASC-PAL or equivalent (plain-text)   |");
+                Console.WriteLine("|                                                                                    |");
+                Console.WriteLine("|------------------------------------------------------------------------------------|");
+                Environment.Exit(0);
+            }
+
+            for (int num = 0; num < resBmp.Height; num++)
+            {
+                for (int num2 = 0; num2 < resBmp.Width; num2++)
+                {
+                    Color pixel = resBmp.GetPixel(num2, num);
+                    double num3 = Convert.ToDouble(pixel.R);
+                    double num4 = Convert.ToDouble(pixel.G);
+                    double num5 = Convert.ToDouble(pixel.B);
+                    double num6 = 500.0;
+                    Color color = Color.Empty;
+                    foreach (Color item in arrayList)
+                    {
+                        double num7 = Math.Pow(Convert.ToDouble(item.R) - num3, 2.0);
+                        double num8 = Math.Pow(Convert.ToDouble(item.G) - num4, 2.0);
+                        double num9 = Math.Pow(Convert.ToDouble(item.B) - num5, 2.0);
+                        double num10 = Math.Sqrt(num9 + num8 + num7);
+                        // Using <= instead of < means that when two palette colours tie, the later
+                        // one in the file wins. The starting value of 500 is above the largest
+                        // possible RGB distance, which is about 441.7, so some colour is always
+                        // picked whenever the palette is not empty.
+                        if (num10 <= num6)
+                        {
+                            num6 = num10;
+                            color = item;
+                        }
+                    }
+                    // If the palette is empty, Color.Empty is written here, and IndexOf later
+                    // gives -1 for that pixel.
+                    resBmp.SetPixel(num2, num, color);
+                }
+            }
+            if (args[0] == "-c")
+	        {
+                StreamWriter sw = new StreamWriter(args[5]);
+
+		// The label defaults to the output name up to its first dot.
+		string p = args[5].Split('.')[0];
+		if (args.Length == 7)
+		    p = args[6];
+		sw.Write(p + ":");
+
+		for (int i = 0; i < resBmp.Height; i++)
+		    for (int j = 0; j < resBmp.Width; j++)
+		    {
+           	        nib = arrayList.IndexOf(resBmp.GetPixel(j, i));
+                        // Each entry holds the index in both nibbles, so 5 becomes 0x55. IndexOf
+                        // returns -1 when a colour is not in the palette, and that becomes 0xFF.
+                        // Packing only ever reads the low nibble, so an index above 15 loses its
+                        // upper bits.
+                        outData[i * resBmp.Width + j] = (((nib << 4) | nib) & 0xff);
+                    }
+		
+		sw.Write("\r\n\t; image data stored as 4bpp, optimised for half-res\r\n\t; (packed nibbles for fast pixel-doubling on copy)\r\n\t; ");
+
+		int pc = 0;
+		int cw = Convert.ToInt32(args[2]), ch = Convert.ToInt32(args[3]);
+
+		// Cells are emitted in row-major cell order, and the tile number counts whole cells per
+		// row. With width 32 and cw 8, the cell at i=8 and j=16 is tile 1*4+2 = 6.
+		for (int i = 0; i < resBmp.Height; i += ch)
+		    for (int j = 0; j < resBmp.Width; j += cw) {
+			sw.Write("\r\n\t; tile {0}", ((i/ch)*(resBmp.Width/cw) + j/cw).ToString());
+
+			for (var k = 0; k < ch; k++)
+			    for (int l = 0; l < cw; l += 2)
+				{ // source and target image widths are diff, so adjusting j+k & j+k+l as it were!
+           	            // Packs two neighbouring pixels into one byte: the left pixel goes in the
+           	            // low nibble and the right one in the high nibble. With palette indices 3
+           	            // then 10, that gives 0xA3. The byte offset is the cell origin (i*Width +
+           	            // j) plus k rows and l columns, so the cell must fit inside the image or
+           	            // the read runs past the row or the picture.
+           	            ub = (outData[i * resBmp.Width + j + k * resBmp.Width + l] & 0x0f) | ((outData[i * resBmp.Width + j + k * resBmp.Width + l + 1] & 0x0f) << 4);
+				// A new .db line starts after every cw/2 bytes, so each line is one cell row. This
+				// divides by cw/2, so a cw below 2 makes it divide by zero.
+				if (pc % (cw/2) == 0)
+        	 		    sw.Write("\r\n\t.db ");
+
+		        sw.Write("$" + ub.ToString("X2"));
+			pc++;
+			if (pc % (cw/2) != 0)
+				sw.Write(",");
+			// Adds a separator at the end of a line except after the very last cell.
+			if(pc % (cw/2) == 0 && (i < resBmp.Height - ch || j < resBmp.Width - cw))
+				sw.Write(",");
+			    }
+		    }
+
+		// Byte count with two pixels per byte. For example, 16x16 gives 128.
+		o = (resBmp.Width * resBmp.Height) / 2;
+                sw.Close();
+                doOut = true;
+	    }
+
+	    if (doOut)
+            {
+                Console.WriteLine("\n|------------------------------------------------------------------------------------|\n|               TI-84+CE image data conversion utility v0.1a - valritor               |\n|------------------------------------------------------------------------------------|");
+                Console.Write("|                                                                                    |\n|                     Success! {0} bytes written to output file", o);
+                // Pads by the number of decimal digits in o so the box border lines up. Log10 of 0
+                // is negative infinity, so o is expected to be positive.
+                for (int i = 0; i < (23 - (int)Math.Floor(Math.Log10(o)) + 1); i++)
+                {
+                    Console.Write(" ");
+                }
+                Console.WriteLine("|\n|                                                                                    |\n|------------------------------------------------------------------------------------|\n");
+            }
+            else
+            {
+                Console.WriteLine("\n|--------------------------------------------------------------------------|\n|          TI-84+CE image data conversion utility v0.1a - valritor          |\n|--------------------------------------------------------------------------|");
+                Console.Write("|                                                                          |\n|             An unexpected error occured, please check your inputs             |\n");
+                Console.WriteLine("|\n|                                                                          |\n|--------------------------------------------------------------------------|\n");
+            }
+        }
+
+    static int colourToRGB1555(int r, int g, int b)
+    {
+        // Scales each 0-255 channel to 0-31 with rounding. For example, 200 gives (6200+127)/255 =
+        // 24. Bit 15 is always set.
+        int cr = (r * 31 + 127) / 255;
+        int cg = (g * 31 + 127) / 255;
+        int cb = (b * 31 + 127) / 255;
+        return (0x8000 | (cr << 10) | (cg << 5) | cb);
+    }
+}
+}
