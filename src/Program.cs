@@ -19,7 +19,7 @@ namespace objConv
             int nib, ub;
             bool doOut = false;
             int o = 0;
-            if (args.Length < 5 || !(args[0] == "-a" || args[0] == "-c"))
+            if (args.Length < 6 || !(args[0] == "-a" || args[0] == "-c"))
             {
                 Console.WriteLine("\n|----------------------------------------------------------------------------------------------|\n|                    TI-84+CE image data conversion utility v0.1a - valritor                    |\n|----------------------------------------------------------------------------------------------|");
                 Console.WriteLine("|  Usage: convce.exe -switch <palfile> <cellwidth> <cellheight> <imgfile> <outfile> <varname>  |\n|                                                                                              |");
