@@ -19,7 +19,7 @@ namespace objConv
             int nib, ub;
             bool doOut = false;
             int o = 0;
-            if (args.Length < 6 || !(args[0] == "-a" || args[0] == "-c"))
+            if (args.Length < 6 || !(args[0] == "-a" || args[0] == "-c" || args[0] == "-ap" || args[0] == "-cp"))
             {
                 Console.WriteLine("\n|----------------------------------------------------------------------------------------------|\n|                    TI-84+CE image data conversion utility v0.1a - valritor                    |\n|----------------------------------------------------------------------------------------------|");
                 Console.WriteLine("|  Usage: convce.exe -switch <palfile> <cellwidth> <cellheight> <imgfile> <outfile> <varname>  |\n|                                                                                              |");
@@ -103,7 +103,10 @@ namespace objConv
                     resBmp.SetPixel(num2, num, color);
                 }
             }
-            if (args[0] == "-c")
+            // The letter picks the syntax (-a asm, -c C), a trailing p the depth: bw pixels a byte.
+            bool isC = args[0][1] == 'c';
+            int bw = args[0].EndsWith("p") ? 1 : 2;
+            string cm = isC ? "//" : ";";
 	        {
                 StreamWriter sw = new StreamWriter(args[5]);
 
@@ -111,7 +114,7 @@ namespace objConv
 		string p = args[5].Split('.')[0];
 		if (args.Length == 7)
 		    p = args[6];
-		sw.Write(p + ":");
+		sw.Write(isC ? "unsigned char " + p + "[] = {" : p + ":");
 
 		for (int i = 0; i < resBmp.Height; i++)
 		    for (int j = 0; j < resBmp.Width; j++)
@@ -124,7 +127,7 @@ namespace objConv
                         outData[i * resBmp.Width + j] = (((nib << 4) | nib) & 0xff);
                     }
 		
-		sw.Write("\r\n\t; image data stored as 4bpp, optimised for half-res\r\n\t; (packed nibbles for fast pixel-doubling on copy)\r\n\t; ");
+		sw.Write("\r\n\t{0} image data stored as {1}bpp, optimised for half-res\r\n\t{0} ({2})\r\n\t{0} ", cm, 8 / bw, bw == 2 ? "packed nibbles for fast pixel-doubling on copy" : "pixel-doubled nibbles for fast copy");
 
 		int pc = 0;
 		int cw = Convert.ToInt32(args[2]), ch = Convert.ToInt32(args[3]);
@@ -133,34 +136,37 @@ namespace objConv
 		// row. With width 32 and cw 8, the cell at i=8 and j=16 is tile 1*4+2 = 6.
 		for (int i = 0; i < resBmp.Height; i += ch)
 		    for (int j = 0; j < resBmp.Width; j += cw) {
-			sw.Write("\r\n\t; tile {0}", ((i/ch)*(resBmp.Width/cw) + j/cw).ToString());
+			sw.Write("\r\n\t{1} tile {0}", ((i/ch)*(resBmp.Width/cw) + j/cw).ToString(), cm);
 
 			for (var k = 0; k < ch; k++)
-			    for (int l = 0; l < cw; l += 2)
+			    for (int l = 0; l < cw; l += bw)
 				{ // source and target image widths are diff, so adjusting j+k & j+k+l as it were!
            	            // Packs two neighbouring pixels into one byte: the left pixel goes in the
            	            // low nibble and the right one in the high nibble. With palette indices 3
            	            // then 10, that gives 0xA3. The byte offset is the cell origin (i*Width +
            	            // j) plus k rows and l columns, so the cell must fit inside the image or
            	            // the read runs past the row or the picture.
-           	            ub = (outData[i * resBmp.Width + j + k * resBmp.Width + l] & 0x0f) | ((outData[i * resBmp.Width + j + k * resBmp.Width + l + 1] & 0x0f) << 4);
-				// A new .db line starts after every cw/2 bytes, so each line is one cell row. This
-				// divides by cw/2, so a cw below 2 makes it divide by zero.
-				if (pc % (cw/2) == 0)
-        	 		    sw.Write("\r\n\t.db ");
+           	            // At 8bpp (bw 1) each byte is one pixel's outData value as it stands.
+           	            ub = bw == 1 ? outData[i * resBmp.Width + j + k * resBmp.Width + l] : (outData[i * resBmp.Width + j + k * resBmp.Width + l] & 0x0f) | ((outData[i * resBmp.Width + j + k * resBmp.Width + l + 1] & 0x0f) << 4);
+				// A new data line starts after every cw/bw bytes, so each line is one cell row. This
+				// divides by cw/bw, so at 4bpp a cw below 2 makes it divide by zero.
+				if (pc % (cw/bw) == 0)
+        	 		    sw.Write(isC ? "\r\n\t" : "\r\n\t.db ");
 
-		        sw.Write("$" + ub.ToString("X2"));
+		        sw.Write((isC ? "0x" : "$") + ub.ToString("X2"));
 			pc++;
-			if (pc % (cw/2) != 0)
+			if (pc % (cw/bw) != 0)
 				sw.Write(",");
-			// Adds a separator at the end of a line except after the very last cell.
-			if(pc % (cw/2) == 0 && (i < resBmp.Height - ch || j < resBmp.Width - cw))
+			// Adds a separator at the end of every line except the last line of the very last cell.
+			if(pc % (cw/bw) == 0 && (i < resBmp.Height - ch || j < resBmp.Width - cw || k < ch - 1))
 				sw.Write(",");
 			    }
 		    }
+		if (isC)
+		    sw.Write("\r\n};\r\n");
 
-		// Byte count with two pixels per byte. For example, 16x16 gives 128.
-		o = (resBmp.Width * resBmp.Height) / 2;
+		// Byte count with bw pixels per byte. For example, 16x16 gives 128 at 4bpp.
+		o = (resBmp.Width * resBmp.Height) / bw;
                 sw.Close();
                 doOut = true;
 	    }
