@@ -9,7 +9,7 @@ namespace objConv
     class Program
     {
         /// <summary>
-        /// The buffer holds one int per pixel, so the image can have at most 65536 pixels (for
+        /// The buffer holds one int per pixel and Main sizes it to each image; it starts at 65536 pixels (for
         /// example 256x256).
         /// </summary>
         static int[] outData = new int[65536];
@@ -111,11 +111,12 @@ namespace objConv
                 StreamWriter sw = new StreamWriter(args[5]);
 
 		// The label defaults to the output name up to its first dot.
-		string p = args[5].Split('.')[0];
+		string p = Path.GetFileName(args[5]).Split('.')[0];
 		if (args.Length == 7)
 		    p = args[6];
 		sw.Write(isC ? "unsigned char " + p + "[] = {" : p + ":");
 
+		outData = new int[resBmp.Width * resBmp.Height];
 		for (int i = 0; i < resBmp.Height; i++)
 		    for (int j = 0; j < resBmp.Width; j++)
 		    {

@@ -134,4 +134,12 @@ public class ConvceTests : IDisposable
         Run("-ap", "pal", "2", "1", "img.bmp", "out.asm");
         Assert.EndsWith("\r\n\t.db $11,$22", File.ReadAllText(Path.Combine(dir, "out.asm")));
     }
+
+    [Fact]
+    public void AnImageOver65536PixelsConverts()
+    {
+        Palette();
+        Bmp("img.bmp", 320, 240, (x, y) => new[] { 0, 0, 0 });
+        Assert.Contains("Success! 38400 bytes written to output file", Run("-a", "pal", "8", "8", "img.bmp", "out.asm"));
+    }
 }
