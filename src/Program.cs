@@ -50,16 +50,16 @@ namespace objConv
             Bitmap resBmp = new Bitmap(srcBmp.Width, srcBmp.Height, PixelFormat.Format24bppRgb);
             using (Graphics gr = Graphics.FromImage(resBmp))
                 gr.DrawImage(srcBmp, new Rectangle(0, 0, srcBmp.Width, srcBmp.Height));
-            ArrayList arrayList = new ArrayList();
+            ArrayList palette = new ArrayList();
             if (File.Exists(args[1]))
             {
-                string[] array = File.ReadAllLines(args[1]);
+                string[] palLines = File.ReadAllLines(args[1]);
                 // In JASC-PAL the third line holds the colour count, and each following line holds
                 // "R G B" separated by single spaces. A count larger than the number of lines
                 // present throws, and so does any non-numeric field.
-                for (int num = 0; num < Convert.ToInt32(array[2]); num++)
+                for (int i = 0; i < Convert.ToInt32(palLines[2]); i++)
                 {
-                    arrayList.Add(Color.FromArgb(Convert.ToInt32(array[3 + num].Split(' ')[0]), Convert.ToInt32(array[3 + num].Split(' ')[1]), Convert.ToInt32(array[3 + num].Split(' ')[2])));
+                    palette.Add(Color.FromArgb(Convert.ToInt32(palLines[3 + i].Split(' ')[0]), Convert.ToInt32(palLines[3 + i].Split(' ')[1]), Convert.ToInt32(palLines[3 + i].Split(' ')[2])));
                 }
             }
             else
@@ -82,7 +82,7 @@ namespace objConv
                     double num5 = Convert.ToDouble(pixel.B);
                     double num6 = 500.0;
                     Color color = Color.Empty;
-                    foreach (Color item in arrayList)
+                    foreach (Color item in palette)
                     {
                         double num7 = Math.Pow(Convert.ToDouble(item.R) - num3, 2.0);
                         double num8 = Math.Pow(Convert.ToDouble(item.G) - num4, 2.0);
@@ -120,7 +120,7 @@ namespace objConv
 		for (int i = 0; i < resBmp.Height; i++)
 		    for (int j = 0; j < resBmp.Width; j++)
 		    {
-           	        nib = arrayList.IndexOf(resBmp.GetPixel(j, i));
+           	        nib = palette.IndexOf(resBmp.GetPixel(j, i));
                         // Each entry holds the index in both nibbles, so 5 becomes 0x55. IndexOf
                         // returns -1 when a colour is not in the palette, and that becomes 0xFF.
                         // Packing only ever reads the low nibble, so an index above 15 loses its
