@@ -72,35 +72,35 @@ namespace objConv
                 Environment.Exit(0);
             }
 
-            for (int num = 0; num < resBmp.Height; num++)
+            for (int y = 0; y < resBmp.Height; y++)
             {
-                for (int num2 = 0; num2 < resBmp.Width; num2++)
+                for (int x = 0; x < resBmp.Width; x++)
                 {
-                    Color pixel = resBmp.GetPixel(num2, num);
-                    double num3 = Convert.ToDouble(pixel.R);
-                    double num4 = Convert.ToDouble(pixel.G);
-                    double num5 = Convert.ToDouble(pixel.B);
-                    double num6 = 500.0;
+                    Color pixel = resBmp.GetPixel(x, y);
+                    double r = Convert.ToDouble(pixel.R);
+                    double g = Convert.ToDouble(pixel.G);
+                    double b = Convert.ToDouble(pixel.B);
+                    double minDist = 500.0;
                     Color color = Color.Empty;
                     foreach (Color item in palette)
                     {
-                        double num7 = Math.Pow(Convert.ToDouble(item.R) - num3, 2.0);
-                        double num8 = Math.Pow(Convert.ToDouble(item.G) - num4, 2.0);
-                        double num9 = Math.Pow(Convert.ToDouble(item.B) - num5, 2.0);
-                        double num10 = Math.Sqrt(num9 + num8 + num7);
+                        double dr = Math.Pow(Convert.ToDouble(item.R) - r, 2.0);
+                        double dg = Math.Pow(Convert.ToDouble(item.G) - g, 2.0);
+                        double db = Math.Pow(Convert.ToDouble(item.B) - b, 2.0);
+                        double dist = Math.Sqrt(db + dg + dr);
                         // Using <= instead of < means that when two palette colours tie, the later
                         // one in the file wins. The starting value of 500 is above the largest
                         // possible RGB distance, which is about 441.7, so some colour is always
                         // picked whenever the palette is not empty.
-                        if (num10 <= num6)
+                        if (dist <= minDist)
                         {
-                            num6 = num10;
+                            minDist = dist;
                             color = item;
                         }
                     }
                     // If the palette is empty, Color.Empty is written here, and IndexOf later
                     // gives -1 for that pixel.
-                    resBmp.SetPixel(num2, num, color);
+                    resBmp.SetPixel(x, y, color);
                 }
             }
             // The letter picks the syntax (-a asm, -c C), a trailing p the depth: bw pixels a byte.
